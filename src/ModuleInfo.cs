@@ -1150,9 +1150,9 @@ namespace GustFront
                                     tmp = Parse(stream_getter, modname,
                                         reader.CurrentEncoding, myRefMods.ToArray());
                                     myRefMods.Add(tmp);
-                                    if (rootns != null)
-                                        myModRootNs.Add(rootns, tmp);
                                 }
+                                if (rootns != null)
+                                    myModRootNs.Add(rootns, tmp);
 
                                 // The referenced module's constant blocks are copied into this
                                 // module. A block with the same name replaces the local one.

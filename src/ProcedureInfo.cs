@@ -525,9 +525,8 @@ namespace GustFront
 		/// <param name="name">検索するラベル名。</param>
 		/// <returns>インデックス。見つからなければ -1。</returns>
 		public int GetLabelIndex(string name) {
-			int value = -1;
-			myLabels.TryGetValue(name, out value);
-			return value;
+			int value;
+			return myLabels.TryGetValue(name, out value) ? value : -1;
 		}
 		/// <summary>
 		///     指定したインデックスの位置のスクリプト コマンドを取得します。
@@ -973,16 +972,16 @@ namespace GustFront
 							if (Util.CaseInsensitiveEquals(p[0], "ST")) {
 								// ST turns the most recent load of its target into the matching
 								// store; the value is already on the stack, below it.
-								int at = Convert.ToInt32(myLines[myLines.Count - 1].Argument1);
+								object at = myLines[myLines.Count - 1].Argument1;
 								switch (myLines[myLines.Count - 1].Opcode) {
 									case Opcodes.LDL:
-										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STL, at);
+										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STL, Convert.ToInt32(at));
 										break;
 									case Opcodes.LDA:
-										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STA, at);
+										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STA, Convert.ToInt32(at));
 										break;
 									case Opcodes.LDG:
-										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STG, at);
+										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STG, Convert.ToInt32(at));
 										break;
 									default:
 										throw new GustFrontException("変数以外への代入はできません。");
@@ -1124,7 +1123,7 @@ namespace GustFront
 						string lblEnd = DefineLabel(false); // ブロック構文終端を表すラベル。
 						ParseCondition(tokens.GetRange(1, Blocks[0] - 1));
 						Emit(Opcodes.JZ, lblTrue);
-						ParseExpression(tokens.GetRange(Blocks[0] + 1, Blocks[1] - Blocks[0]), lblDo, lblFor);
+						ParseExpression(tokens.GetRange(Blocks[0] + 1, Blocks[1] - Blocks[0] - 1), lblDo, lblFor);
 						Emit(Opcodes.JMP, lblEnd);
 						MarkLabel(lblTrue);
 						ParseExpression(tokens.GetRange(Blocks[1] + 1, tokens.Count - Blocks[1] - 1), lblDo, lblFor);
@@ -1244,7 +1243,7 @@ namespace GustFront
 							varFor.Add("@" + "F" + varFor.Count.ToString());
 							DeclareLocal(varFor[varFor.Count - 1]);
 							if (idxLoopS != -1) {
-								ParseCondition(tokens.GetRange(idxLoopC + 1, idxLoopS - idxLoopC));
+								ParseCondition(tokens.GetRange(idxLoopC + 1, idxLoopS - idxLoopC - 1));
 								EmitStore(varFor[varFor.Count - 2]);
 								ParseCondition(tokens.GetRange(idxLoopS + 1, tokens.Count - idxLoopS - 1));
 								EmitStore(varFor[varFor.Count - 1]);
