@@ -975,13 +975,13 @@ namespace GustFront
 								object at = myLines[myLines.Count - 1].Argument1;
 								switch (myLines[myLines.Count - 1].Opcode) {
 									case Opcodes.LDL:
-										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STL, Convert.ToInt32(at));
+										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STL, at);
 										break;
 									case Opcodes.LDA:
-										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STA, Convert.ToInt32(at));
+										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STA, at);
 										break;
 									case Opcodes.LDG:
-										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STG, Convert.ToInt32(at));
+										myLines[myLines.Count - 1] = new ScriptCommand(Opcodes.STG, at);
 										break;
 									default:
 										throw new GustFrontException("変数以外への代入はできません。");
