@@ -275,7 +275,12 @@ namespace GustFront
 					case Opcodes.GT:
 					case Opcodes.LE:
 					case Opcodes.GE:
-						switch (l1.Opcode) {
+						// An operator that a jump lands on keeps its load apart from it.
+						bool isJumpTarget = false; // 演算子がジャンプ先かどうか。
+						foreach (int pos in myLabels.Values) {
+							isJumpTarget |= pos >= 0 && lblMap[pos] == n;
+						}
+						switch (isJumpTarget ? Opcodes.NOP : l1.Opcode) {
 							case Opcodes.LDL:
 								myLines[n] = new ScriptCommand((Opcodes)(opIndex + 1), l1.Argument1);
 								myLines[n - 1] = new ScriptCommand();
@@ -963,7 +968,8 @@ namespace GustFront
 						EmitLoad(tokens[i + 1]);
 						tokens[i + 1] = null;
 					}
-					int si = i - 1;
+					// A "(" after "(" or "," only groups, so it takes no name before it.
+					int si = tokens[i - 1] == "(" || tokens[i - 1] == "," ? i : i - 1;
 					while (i < tokens.Count) {
 						if (tokens[i] == ")") {
 							List<string> p = tokens.GetRange(si, i - si + 1);
@@ -1009,8 +1015,8 @@ namespace GustFront
 								MarkLabel(endTokenName);
 							} else if (p[0] == "|1") {
 								MarkLabel(jmp1Ends.Pop());
-							} else if (p[0] == "||") {
-								// 短絡演算の外枠は命令を生成しません。
+							} else if (p[0] == "||" || p[0] == "(") {
+								// 短絡演算の外枠と、式をまとめるだけの括弧は命令を生成しません。
 							} else if (Enum.IsDefined(typeof(Opcodes), p[0])) {
 								Emit((Opcodes)Enum.Parse(typeof(Opcodes), p[0]));
 							} else {

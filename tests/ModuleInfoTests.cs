@@ -224,6 +224,32 @@ namespace GustFront.Tests
         }
 
         [Fact]
+        public void GroupingParenthesesEmitNothingAndCallNothing()
+        {
+            ModuleInfo mod = Compile(
+                "Procedure P(a, b, obj)\n    a = (a + b)\n    obj.Size = (a * 2)\n    Return Max((a), b)\nEnd Procedure\n" +
+                "Procedure Max(x, y)\nEnd Procedure");
+
+            Assert.Equal(new[]
+            {
+                "SRC_OR 2", "LDA 0", "ADD_A 1", "STA 0",
+                "SRC_OR 3", "LDA 0", "MUL_I 0 2", "LDI 0 Size", "LDA 2", "CALL 3 SetMember", "POP 0",
+                "SRC_OR 4", "LDA 1", "LDA 0", "CALL 2 Max", "RET 1",
+            }, Show(mod.GetProcedure("P")).Take(16));
+        }
+
+        [Fact]
+        public void AnOperatorThatAJumpLandsOnIsNotFusedWithItsLoad()
+        {
+            ModuleInfo mod = Compile("Procedure P(a, b)\n    Return 1 + (a AndAlso b)\nEnd Procedure");
+
+            Assert.Equal(new[]
+            {
+                "SRC_OR 2", "LDI 0 1", "LDA 0", "JNZ 6", "LDI 0 0", "JMP 7", "LDA 1", "ADD 0", "RET 1",
+            }, Show(mod.GetProcedure("P")).Take(9));
+        }
+
+        [Fact]
         public void ModuleDimDeclaresGlobalsAndFillsTheInitializer()
         {
             ModuleInfo mod = Compile("Dim a\nDim b = a + 1");
