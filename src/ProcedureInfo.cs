@@ -280,7 +280,10 @@ namespace GustFront
 						foreach (int pos in myLabels.Values) {
 							isJumpTarget |= pos >= 0 && lblMap[pos] == n;
 						}
-						switch (isJumpTarget ? Opcodes.NOP : l1.Opcode) {
+						if (isJumpTarget) {
+							break;
+						}
+						switch (l1.Opcode) {
 							case Opcodes.LDL:
 								myLines[n] = new ScriptCommand((Opcodes)(opIndex + 1), l1.Argument1);
 								myLines[n - 1] = new ScriptCommand();
