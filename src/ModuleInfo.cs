@@ -588,6 +588,9 @@ namespace GustFront
                 else
                     throw new GustFrontException("文字列が閉じていません。");
             }
+            // An opening quote that is the line's last character leaves the loop above unrun.
+            if (strEnd == start)
+                throw new GustFrontException("文字列が閉じていません。");
 
             // 文字列のハンドルを作成
             // 今のところは文字列内に含まれるバイナリを
