@@ -90,7 +90,7 @@ namespace GustFront
         /// <summary>
         /// アプリケーションドメインの定義済みアセンブリを表します。
         /// </summary>
-        private Assembly[] asms = AppDomain.CurrentDomain.GetAssemblies();
+        private Assembly[] myAssemblies = AppDomain.CurrentDomain.GetAssemblies();
 
         private ModuleInfo()
         {
@@ -205,7 +205,7 @@ namespace GustFront
         /// <returns>
         /// 列挙子がプロシージャの情報を保持した列挙可能なオブジェクトの列。
         /// </returns>
-        internal System.Collections.Generic.IDictionary<string, ProcedureInfo> GetProcedures()
+        internal IDictionary<string, ProcedureInfo> GetProcedures()
         {
             return myProcedures;
         }
@@ -705,14 +705,14 @@ namespace GustFront
         {
 
             Type type = null;
-            for (int i = 0; i < asms.Length; i++)
+            for (int i = 0; i < myAssemblies.Length; i++)
             {
-                type = asms[i].GetType(type_name, false, true);
+                type = myAssemblies[i].GetType(type_name, false, true);
                 if (type != null) return type;
 
                 foreach (string ns in myUsingNamespaces)
                 {
-                    type = asms[i].GetType(ns + "." + type_name, false, true);
+                    type = myAssemblies[i].GetType(ns + "." + type_name, false, true);
                     if (type != null) return type;
                 }
             }
@@ -916,12 +916,12 @@ namespace GustFront
         private void ParseImpl(StreamReader reader,
             Converter<string, Stream> stream_getter, ref int lineNumber)
         {
-            int halfSpaceIndent = 0;
+            int joinedLineCount = 0;
             Stack<BlockMode> mode = new Stack<BlockMode>();
-            Stack<string> blabels = new Stack<string>();
-            List<string> inlabels = new List<string>();
-            List<string> outlabels = new List<string>();
-            List<string> cnts = new List<string>();
+            Stack<string> lblIf = new Stack<string>();
+            List<string> lblDo = new List<string>();
+            List<string> lblFor = new List<string>();
+            List<string> varFor = new List<string>();
             ProcedureInfo currProc = null;
             string constantname = null;
 
@@ -929,7 +929,7 @@ namespace GustFront
             List<string> tokens = new List<string>(32);
 
             for (string line = reader.ReadLine(); line != null;
-                lineNumber += halfSpaceIndent, halfSpaceIndent = 0, line = reader.ReadLine())
+                lineNumber += joinedLineCount, joinedLineCount = 0, line = reader.ReadLine())
             {
                 lineNumber++;
                 // Each source line emits a SRC_OR record into the current procedure, which ties
@@ -966,7 +966,7 @@ namespace GustFront
                         {
                             line = next_line;
                             i = -1;
-                            halfSpaceIndent++;
+                            joinedLineCount++;
                             continue;
                         }
                         else
@@ -1135,7 +1135,7 @@ namespace GustFront
                                 else
                                     modname = string.Concat(tokens.ToArray());
 
-                                ModuleInfo tmp = null;
+                                ModuleInfo refMod = null;
                                 // A module that is already referenced, compared by path ignoring
                                 // case, is reused instead of parsed again. The child parse
                                 // receives the current list so it can share modules already
@@ -1144,22 +1144,22 @@ namespace GustFront
                                 {
                                     if (Util.CaseInsensitiveEquals(mod.FilePath, modname))
                                     {
-                                        tmp = mod;
+                                        refMod = mod;
                                         break;
                                     }
                                 }
-                                if (tmp == null)
+                                if (refMod == null)
                                 {
-                                    tmp = Parse(stream_getter, modname,
+                                    refMod = Parse(stream_getter, modname,
                                         reader.CurrentEncoding, myRefMods.ToArray());
-                                    myRefMods.Add(tmp);
+                                    myRefMods.Add(refMod);
                                 }
                                 if (rootns != null)
-                                    myModRootNs.Add(rootns, tmp);
+                                    myModRootNs.Add(rootns, refMod);
 
                                 // The referenced module's constant blocks are copied into this
                                 // module. A block with the same name replaces the local one.
-                                foreach (var refconst in tmp.myConstants)
+                                foreach (var refconst in refMod.myConstants)
                                     myConstants[refconst.Key] = refconst.Value;
                             }
                             else
@@ -1207,8 +1207,8 @@ namespace GustFront
                                 }
                                 if (tokens.Count == 0)
                                     continue;
-                                currProc.ParseStatement(tokens, mode, blabels, inlabels,
-                                    outlabels, cnts);
+                                currProc.ParseStatement(tokens, mode, lblIf, lblDo,
+                                    lblFor, varFor);
                                 continue;
                             }
                             else
@@ -1218,7 +1218,7 @@ namespace GustFront
                                     // End Procedure appends an implicit "return null", so a
                                     // procedure that falls off its end still returns a value.
                                     case BlockMode.Procedure:
-                                        currProc.Emit(Opcodes.LDI, (object)null);
+                                        currProc.Emit(Opcodes.LDI, null);
                                         currProc.Emit(Opcodes.RET, 1);
 
                                         currProc = null;
@@ -1227,13 +1227,13 @@ namespace GustFront
                                         // Else-If 句を多重に使っている場合に
                                         // 途中のブロック分岐終了を評価せず
                                         // 最後の終了まで全て通しで評価する
-                                        string lib = blabels.Pop();
+                                        string label = lblIf.Pop();
                                         do
                                         {
-                                            currProc.MarkLabel(lib);
-                                            lib = blabels.Pop();
+                                            currProc.MarkLabel(label);
+                                            label = lblIf.Pop();
                                         }
-                                        while (lib != null);
+                                        while (label != null);
 
                                         currProc.LeaveVarBlock();
                                         break;
@@ -1338,7 +1338,7 @@ namespace GustFront
             if (mode.Count > 0)
                 throw new GustFrontException("ブロックが閉じていません。");
 
-            myGlobalInitializer.Emit(Opcodes.LDI, (object)null);
+            myGlobalInitializer.Emit(Opcodes.LDI, null);
             myGlobalInitializer.Emit(Opcodes.RET, 0);
             myGlobalInitializer.RestoreStrings();
 
