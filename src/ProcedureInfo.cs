@@ -79,11 +79,11 @@ namespace GustFront
 		/// <summary>
 		///     プロシージャ情報クラスの新しいインスタンスを初期化します。
 		/// </summary>
-		/// <param name="space">このプロシージャの親モジュール。</param>
+		/// <param name="module">このプロシージャの親モジュール。</param>
 		/// <param name="name">プロシージャ名。</param>
 		/// <param name="args">引数名の配列。</param>
-		public ProcedureInfo(ModuleInfo space, string name, string[] args) {
-			myModule = space;
+		public ProcedureInfo(ModuleInfo module, string name, string[] args) {
+			myModule = module;
 			myName = name;
 			myArgumentNames = args;
 		}
@@ -180,25 +180,25 @@ namespace GustFront
 							// A bare identifier that is not a known procedure must be a dotted
 							// name or an imported name, otherwise it is an error; a procedure name
 							// is turned into a GetProcedure call.
-							bool lookupVal = false;
-							int n4 = s.IndexOf('.');
-							if (n4 != - 1) {
-								string modName = s.Substring(0, n4);
-								string procName = s.Substring(n4 + 1);
+							bool isProcedure = false;
+							int dot = s.IndexOf('.');
+							if (dot != -1) {
+								string modName = s.Substring(0, dot);
+								string procName = s.Substring(dot + 1);
 								if (myModule.ModRootNs.ContainsKey(modName) && myModule.ModRootNs[modName].GetProcedure(procName) != null) {
-									lookupVal = true;
+									isProcedure = true;
 								}
 							} else if (myModule.HasProcedure(s)) {
-								lookupVal = true;
+								isProcedure = true;
 							} else {
 								foreach (ModuleInfo module in myModule.GetReferences()) {
 									if (module.HasProcedure(s)) {
-										lookupVal = true;
+										isProcedure = true;
 										break;
 									}
 								}
 							}
-							if (!lookupVal) {
+							if (!isProcedure) {
 								// The dot test reads Argument1 rather than s, so a name whose only
 								// dot was the trailing one stripped above does not count as dotted
 								// here.
@@ -355,7 +355,7 @@ namespace GustFront
 				// assembly has one by that name (case-insensitive); otherwise they stay as plain
 				// strings.
 				if (myLines[n].Argument2 is SpecialString) {
-					myLines[n].Argument2 = ((SpecialString)(myLines[n].Argument2)).ToString();
+					myLines[n].Argument2 = myLines[n].Argument2.ToString();
 					string tn = myLines[n].Argument2.ToString(); // 型の名前。
 					for (int i = 0; i < asms.Length; i++) {
 						Type t = asms[i].GetType(tn, false, true); // 型情報。
@@ -373,12 +373,12 @@ namespace GustFront
 		/// </summary>
 		private class SpecialString
 		{
-			private string v;
+			private string myValue;
 			public SpecialString(string value) {
-				v = value;
+				myValue = value;
 			}
 			public override string ToString() {
-				return v;
+				return myValue;
 			}
 		}
 		/// <summary>
@@ -731,13 +731,13 @@ namespace GustFront
 		/// <summary>
 		///     トークン列内の 2 項演算子の演算子を、対応する関数に置き換えます。
 		/// </summary>
-		/// <param name="cond">関数の引数に演算子があるかどうか。</param>
+		/// <param name="mustReturnValue">トークン列を返すよう要求された関数の内部トークン列かどうか。</param>
 		/// <param name="tokens">トークン列。</param>
 		/// <param name="op">置き換える演算子のペアのリスト。</param>
-		static void Op2ToFunc(bool cond, List<string> tokens, Dictionary<string, string> op) {
+		static void Op2ToFunc(bool mustReturnValue, List<string> tokens, Dictionary<string, string> op) {
 			// A top-level "=" is an assignment, not a comparison; it is hidden as ":=" while
 			// comparisons are converted and restored at the end.
-			if (!cond && op.ContainsKey("<>")) {// 比較演算子の変換中は、最上位の代入の = を一時的に退避します。
+			if (!mustReturnValue && op.ContainsKey("<>")) {// 比較演算子の変換中は、最上位の代入の = を一時的に退避します。
 				int p = 0; // 式の括弧の数をカウントします。
 				for (int index = 0; index < tokens.Count; index++) {
 					if (tokens[index] == "(") {
@@ -949,8 +949,8 @@ namespace GustFront
 		/// </summary>
 		/// <param name="tokens">トークン列。</param>
 		public void ParseFunc(List<string> tokens) {
-			Stack<string> jmp2Ends = new Stack<string>();
-			Stack<string> jmp1Ends = new Stack<string>();
+			Stack<string> andAlsoEnds = new Stack<string>();
+			Stack<string> orElseEnds = new Stack<string>();
 			if (tokens.Count > 0) {
 				// Redundant outer parentheses are stripped; an opening one without a matching
 				// closing one at the end is an internal error.
@@ -996,28 +996,28 @@ namespace GustFront
 										throw new GustFrontException("変数以外への代入はできません。");
 								}
 							} else if (p[0] == "&2") {
-								string endTokenName = DefineLabel(false); // 短絡演算部分の終端を示すトークン。
-								jmp2Ends.Push(DefineLabel(false));
-								Emit(Opcodes.JNZ, endTokenName);
+								string lblRight = DefineLabel(false); // 右オペランドの評価を始める位置を示すラベル。
+								andAlsoEnds.Push(DefineLabel(false));
+								Emit(Opcodes.JNZ, lblRight);
 								// This is the AndAlso false path. A nonzero left operand skips to
 								// the right operand; otherwise a 0 result is loaded and the right
 								// side is jumped over.
 								Emit(Opcodes.LDI, "0I00000000");
-								Emit(Opcodes.JMP, jmp2Ends.Peek());
-								MarkLabel(endTokenName);
+								Emit(Opcodes.JMP, andAlsoEnds.Peek());
+								MarkLabel(lblRight);
 							} else if (p[0] == "&1") {
-								MarkLabel(jmp2Ends.Pop());
+								MarkLabel(andAlsoEnds.Pop());
 							} else if (p[0] == "&&") {
 								// 短絡演算の外枠は命令を生成しません。
 							} else if (p[0] == "|2") {
-								string endTokenName = DefineLabel(false); // 短絡演算部分の終端を示すトークン。
-								jmp1Ends.Push(DefineLabel(false));
-								Emit(Opcodes.JZ, endTokenName);
+								string lblRight = DefineLabel(false); // 右オペランドの評価を始める位置を示すラベル。
+								orElseEnds.Push(DefineLabel(false));
+								Emit(Opcodes.JZ, lblRight);
 								Emit(Opcodes.LDI, "0IFFFFFFFF");
-								Emit(Opcodes.JMP, jmp1Ends.Peek());
-								MarkLabel(endTokenName);
+								Emit(Opcodes.JMP, orElseEnds.Peek());
+								MarkLabel(lblRight);
 							} else if (p[0] == "|1") {
-								MarkLabel(jmp1Ends.Pop());
+								MarkLabel(orElseEnds.Pop());
 							} else if (p[0] == "||" || p[0] == "(") {
 								// 短絡演算の外枠と、式をまとめるだけの括弧は命令を生成しません。
 							} else if (Enum.IsDefined(typeof(Opcodes), p[0])) {
@@ -1125,35 +1125,35 @@ namespace GustFront
 		/// <param name="varFor">For コード生成用の補助変数配列のリスト。</param>
 		public void ParseStatement(List<string> tokens, Stack<ModuleInfo.BlockMode> mode, Stack<string> lblIf, List<string> lblDo, List<string> lblFor, List<string> varFor) {
 			if (Util.CaseInsensitiveEquals(tokens[0], "If")) {
-				int[] Blocks = ModuleInfo.GetIndexes(tokens, "Then", "Else");
-				if (Blocks[0] != -1) {
-					if (Blocks[1] != -1) {
-						string lblTrue = DefineLabel(false); // ブロック構文条件が偽の場合に実行が移行すべきラベル。
+				int[] blocks = ModuleInfo.GetIndexes(tokens, "Then", "Else");
+				if (blocks[0] != -1) {
+					if (blocks[1] != -1) {
+						string lblFalse = DefineLabel(false); // ブロック構文条件が偽の場合に実行が移行すべきラベル。
 						string lblEnd = DefineLabel(false); // ブロック構文終端を表すラベル。
-						ParseCondition(tokens.GetRange(1, Blocks[0] - 1));
-						Emit(Opcodes.JZ, lblTrue);
-						ParseExpression(tokens.GetRange(Blocks[0] + 1, Blocks[1] - Blocks[0] - 1), lblDo, lblFor);
+						ParseCondition(tokens.GetRange(1, blocks[0] - 1));
+						Emit(Opcodes.JZ, lblFalse);
+						ParseExpression(tokens.GetRange(blocks[0] + 1, blocks[1] - blocks[0] - 1), lblDo, lblFor);
 						Emit(Opcodes.JMP, lblEnd);
-						MarkLabel(lblTrue);
-						ParseExpression(tokens.GetRange(Blocks[1] + 1, tokens.Count - Blocks[1] - 1), lblDo, lblFor);
+						MarkLabel(lblFalse);
+						ParseExpression(tokens.GetRange(blocks[1] + 1, tokens.Count - blocks[1] - 1), lblDo, lblFor);
 						MarkLabel(lblEnd);
-					} else if (Blocks[0] < tokens.Count - 1) {
+					} else if (blocks[0] < tokens.Count - 1) {
 						string lblEnd = DefineLabel(false); // ブロック構文終端を表すラベル。
-						ParseCondition(tokens.GetRange(1, Blocks[0] - 1));
+						ParseCondition(tokens.GetRange(1, blocks[0] - 1));
 						Emit(Opcodes.JZ, lblEnd);
-						ParseExpression(tokens.GetRange(Blocks[0] + 1, tokens.Count - Blocks[0] - 1), lblDo, lblFor);
+						ParseExpression(tokens.GetRange(blocks[0] + 1, tokens.Count - blocks[0] - 1), lblDo, lblFor);
 						MarkLabel(lblEnd);
 					} else {
 						EnterVarBlock();
 						// For a block If, lblIf holds null, then the end label, then the pending
 						// false target, which ElseIf and Else replace.
-						string lblTrue = DefineLabel(false);	// If ブロック全体の終端を表すラベル。
-						string lblEnd = DefineLabel(false);    // ブロック構文条件が偽の場合に実行が移行すべきラベル。
-						ParseCondition(tokens.GetRange(1, Blocks[0] - 1));
-						Emit(Opcodes.JZ, lblEnd);
-						lblIf.Push(null); // 置き換えられるべきラベル。
-						lblIf.Push(lblTrue);
+						string lblEnd = DefineLabel(false);	// If ブロック全体の終端を表すラベル。
+						string lblFalse = DefineLabel(false);    // ブロック構文条件が偽の場合に実行が移行すべきラベル。
+						ParseCondition(tokens.GetRange(1, blocks[0] - 1));
+						Emit(Opcodes.JZ, lblFalse);
+						lblIf.Push(null); // End If でラベルの取り出しを止める目印。
 						lblIf.Push(lblEnd);
+						lblIf.Push(lblFalse);
 						mode.Push(ModuleInfo.BlockMode.If);
 					}
 				} else {
@@ -1247,9 +1247,9 @@ namespace GustFront
 						if (idxLoopC >= 4) {
 							// Each For uses three varFor entries: the loop variable, the hidden
 							// limit @Fn, and the hidden step @Fn.
-							varFor.Add("@" + "F" + varFor.Count.ToString());
+							varFor.Add("@F" + varFor.Count.ToString());
 							DeclareLocal(varFor[varFor.Count - 1]);
-							varFor.Add("@" + "F" + varFor.Count.ToString());
+							varFor.Add("@F" + varFor.Count.ToString());
 							DeclareLocal(varFor[varFor.Count - 1]);
 							if (idxLoopS != -1) {
 								ParseCondition(tokens.GetRange(idxLoopC + 1, idxLoopS - idxLoopC - 1));
