@@ -355,8 +355,8 @@ namespace GustFront
 				// assembly has one by that name (case-insensitive); otherwise they stay as plain
 				// strings.
 				if (myLines[n].Argument2 is SpecialString) {
-					myLines[n].Argument2 = myLines[n].Argument2.ToString();
 					string tn = myLines[n].Argument2.ToString(); // 型の名前。
+					myLines[n].Argument2 = tn;
 					for (int i = 0; i < asms.Length; i++) {
 						Type t = asms[i].GetType(tn, false, true); // 型情報。
 						if (t != null) {
